@@ -45,7 +45,7 @@ namespace SpaceTime.DataModel
 
     public class SpaceTimeNode
     {
-        internal XmlElement _element;
+        private XmlElement _element;
 
         public SpaceTimeNode(XmlElement element)
         {
