@@ -38,21 +38,26 @@ namespace StpDif.Tests
             Directory.Delete(_dir, true);
         }
 
-        private String Run(params String[] args)
+        private String Capture(Action action)
         {
-            Directory.SetCurrentDirectory(Path.Combine(_dir, "bin"));
             StringWriter sw = new StringWriter();
             TextWriter stdout = Console.Out;
             Console.SetOut(sw);
             try
             {
-                typeof(DifStp.StpDif).Assembly.EntryPoint.Invoke(null, new object[] { args });
+                action();
             }
             finally
             {
                 Console.SetOut(stdout);
             }
             return sw.ToString();
+        }
+
+        private String Run(params String[] args)
+        {
+            Directory.SetCurrentDirectory(Path.Combine(_dir, "bin"));
+            return Capture(() => typeof(DifStp.StpDif).Assembly.EntryPoint.Invoke(null, new object[] { args }));
         }
 
         private String Diffs(params String[] args)
@@ -115,12 +120,7 @@ namespace StpDif.Tests
             Assert.Equal(new object[] { "a" }, names.inFirst.ToArray());
             Assert.Equal(new object[] { "d" }, names.inSecond.ToArray());
 
-            StringWriter sw = new StringWriter();
-            TextWriter stdout = Console.Out;
-            Console.SetOut(sw);
-            names.DebugPring();
-            Console.SetOut(stdout);
-            Assert.Equal("In both:\nb\nc\nIn first:\na\nIn second:\nd\n", sw.ToString().Replace("\r", ""));
+            Assert.Equal("In both:\nb\nc\nIn first:\na\nIn second:\nd\n", Capture(names.DebugPring).Replace("\r", ""));
         }
     }
 }
