@@ -262,9 +262,9 @@ namespace DifStp
             SetXmlNodeAttribute(elem, "property", propName);
             String newInner = "";
             if (v1 != null)
-                newInner += "<v1>" + v1 + "</v1>";
+                newInner += "<v1>" + System.Security.SecurityElement.Escape(v1) + "</v1>";
             if (v2 != null)
-                newInner += "<v2>" + v2 + "</v2>";
+                newInner += "<v2>" + System.Security.SecurityElement.Escape(v2) + "</v2>";
             elem.InnerXml = newInner;
             _output.FirstChild.AppendChild(elem);
         }

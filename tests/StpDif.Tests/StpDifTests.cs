@@ -83,6 +83,9 @@ namespace StpDif.Tests
             Assert.Equal("N101.rent:150175", Diffs("d", "old.stp", "new.stp", "r"));
             Assert.Equal("N101.resourceLimit:45", Diffs("d", "old.stp", "new.stp", "a"));
             Assert.Equal("Lecture1.attendees:3540", Diffs("d", "old.stp", "new.stp", "e"));
+
+            File.WriteAllText(Path.Combine(_dir, "markup.stp"), OldStp.Replace(">150<", ">A &amp; B &lt;v2&gt;1&lt;/v2&gt;<"));
+            Assert.Equal("N101.rent:150A & B <v2>1</v2>", Diffs("d", "old.stp", "markup.stp", "r"));
         }
 
         [Fact]
