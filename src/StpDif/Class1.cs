@@ -17,7 +17,7 @@ namespace DifStp
 				Console.WriteLine("usage:\nDifStp.exe [d|p] file1 file2 [whatToDiff]");
 				return;
 			}
-			//when doing a project the diff comes as file2 shr comes as file1
+			//when doing a project the diff comes as file2 stp comes as file1
 			String mode = args[0];
 			String file1 = args[1];
 			String file2 = args[2];
